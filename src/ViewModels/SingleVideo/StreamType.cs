@@ -1,0 +1,7 @@
+namespace Garnenix.VideoInfo.Helper.ViewModels.SingleVideo;
+
+public enum StreamType
+{
+    Video,
+    Audio
+}
