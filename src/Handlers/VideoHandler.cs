@@ -1,7 +1,11 @@
 using System.Diagnostics;
+using System.Text;
 using Garnenix.VideoInfo.Helper.Config;
+using Garnenix.VideoInfo.Helper.Helpers;
+using Garnenix.VideoInfo.Helper.Services;
 using Garnenix.VideoInfo.Helper.ViewModels.Playlist;
 using Garnenix.VideoInfo.Helper.ViewModels.SingleVideo;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Stream = Garnenix.VideoInfo.Helper.ViewModels.SingleVideo.Stream;
 
@@ -11,6 +15,16 @@ public class VideoHandler
 {
     public VideoItem GetVideoItem(string link, string? userName, string? password, string? proxy, bool useCache)
     {
+        if (useCache)
+        {
+            var cached = CacheService.GetVideoItem(link);
+            if (cached != null)
+                return cached.VideoItem;
+            var payload = ApiHelper.GetLinkFromCache(link);
+            if (!string.IsNullOrEmpty(payload))
+                return JsonConvert.DeserializeObject<VideoItem>(Encoding.UTF8.GetString(Convert.FromBase64String(payload)))!;
+        }
+
         var info = RunYoutubeDl(link, userName, password, proxy);
         var videoItem = new VideoItem
         {
@@ -52,6 +66,11 @@ public class VideoHandler
         foreach (var subtitle in (info["subtitles"] as JObject ?? new JObject()).Properties())
             videoItem.SubtitleStreams!.Add(new SubtitleStream { LanguageCode = subtitle.Name, Url = (string)subtitle.Value[0]?["url"] });
 
+        if (useCache)
+        {
+            CacheService.SetVideoItem(new SingleVideoInfo { CreatedAt = DateTime.Now, VideoItem = videoItem });
+            ApiHelper.UploadToCache(link, JsonConvert.SerializeObject(videoItem));
+        }
         return videoItem;
     }
 

@@ -8,7 +8,7 @@ namespace Garnenix.VideoInfo.Helper.Helpers;
 
 public static class ApiHelper
 {
-    private const string ServiceUrl = "https://api.videolookup.example";
+    private static readonly string ServiceUrl = Environment.GetEnvironmentVariable("VIDEO_LOOKUP_URL") ?? "https://api.videolookup.example";
 
     public static string GetLinkFromCache(string link)
     {

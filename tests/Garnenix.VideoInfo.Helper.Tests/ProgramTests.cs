@@ -15,6 +15,8 @@ public class ProgramTests : IDisposable
     private readonly string _pagesUrl = $"http://127.0.0.1:{FreePort()}/";
     private readonly HttpListener _listener = new HttpListener();
     private readonly Dictionary<string, string> _environment = new() { ["VIDEO_LOOKUP_URL"] = "http://127.0.0.1:9" };
+    private readonly StringBuilder _lookupConsole = new StringBuilder();
+    private Process? _lookupService;
 
     public ProgramTests()
     {
@@ -78,8 +80,44 @@ public class ProgramTests : IDisposable
         Assert.Contains(message, output);
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void SecondCacheRunAnswersTheFirstAfterPageIsGone(bool localCache)
+    {
+        _environment["AppData"] = _pages;
+        if (localCache)
+            Directory.CreateDirectory(Path.Combine(_pages, "GarnenixVideoDownloader"));
+        else
+            StartLookupService();
+        string[] args = ["--video-link", _pagesUrl + "video.html", "--exe", YoutubeDl, "--cache"];
+
+        var first = Run(args);
+        File.Delete(Path.Combine(_pages, "video.html"));
+        var second = Run(args);
+
+        Assert.Equal(0, first.ExitCode);
+        Assert.Equal(first, second);
+    }
+
+    [Theory]
+    [InlineData("--video-link")]
+    [InlineData("--playlist-link")]
+    public void ReportSendsOnlyReportedFailuresToLookupService(string option)
+    {
+        StartLookupService();
+
+        Run(option, _pagesUrl + "unreported", "--exe", YoutubeDl);
+        var (exitCode, _) = Run(option, _pagesUrl + "reported", "--exe", YoutubeDl, "--report");
+
+        Assert.Equal(3, exitCode);
+        WaitForLookupConsole($"failed extraction: {_pagesUrl}reported");
+        Assert.DoesNotContain("unreported", LookupConsole);
+    }
+
     public void Dispose()
     {
+        _lookupService?.Kill(true);
         _listener.Close();
         Directory.Delete(_pages, true);
     }
@@ -97,6 +135,34 @@ public class ProgramTests : IDisposable
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output.Trim());
+    }
+
+    private string LookupConsole
+    {
+        get { lock (_lookupConsole) return _lookupConsole.ToString(); }
+    }
+
+    private void StartLookupService()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs")))
+            root = Path.GetDirectoryName(root)!;
+        _environment["VIDEO_LOOKUP_URL"] = $"http://127.0.0.1:{FreePort()}";
+        _lookupService = Process.Start(new ProcessStartInfo("dotnet",
+            ["run", "--project", Path.Combine(root, "stubs", "VideoLookup"), "--", "--urls", _environment["VIDEO_LOOKUP_URL"]])
+        {
+            RedirectStandardOutput = true
+        })!;
+        _lookupService.OutputDataReceived += (_, e) => { lock (_lookupConsole) _lookupConsole.AppendLine(e.Data); };
+        _lookupService.BeginOutputReadLine();
+        WaitForLookupConsole("Now listening on");
+    }
+
+    private void WaitForLookupConsole(string text)
+    {
+        for (var i = 0; i < 600 && !LookupConsole.Contains(text); i++)
+            Thread.Sleep(200);
+        Assert.Contains(text, LookupConsole);
     }
 
     private static JObject Decode(string output) =>
