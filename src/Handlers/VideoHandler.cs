@@ -112,6 +112,7 @@ public class VideoHandler
             startInfo.ArgumentList.Add("--proxy");
             startInfo.ArgumentList.Add(proxy);
         }
+        startInfo.ArgumentList.Add("--");
         startInfo.ArgumentList.Add(link);
 
         using var process = Process.Start(startInfo)!;
