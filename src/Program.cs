@@ -75,7 +75,7 @@ internal class Program
         {
             if (o.Report)
             {
-                ApiHelper.ReportFailedExraction(o.PlaylistLink);
+                ApiHelper.ReportFailedExtraction(o.PlaylistLink);
             }
             Environment.Exit(3);
         }
@@ -93,7 +93,7 @@ internal class Program
         {
             if (o.Report)
             {
-                ApiHelper.ReportFailedExraction(o.VideoLink);
+                ApiHelper.ReportFailedExtraction(o.VideoLink);
             }
             Environment.Exit(3);
         }

@@ -59,7 +59,7 @@ public static class ApiHelper
         }
     }
 
-    public static void ReportFailedExraction(string videoUrl)
+    public static void ReportFailedExtraction(string videoUrl)
     {
         using (var webClient = new WebClient())
         {
