@@ -101,13 +101,13 @@ internal class Program
 
     private static void PrintResult(VideoItem videoItem)
     {
-        var json = JsonConvert.SerializeObject((object)videoItem);
+        var json = JsonConvert.SerializeObject(videoItem);
             Console.WriteLine(Convert.ToBase64String(Compress(Encoding.UTF8.GetBytes(json))));
     }
 
     private static void PrintResult(ViewModels.Playlist.PlaylistInfo playlist)
     {
-        var json = JsonConvert.SerializeObject((object)playlist);
+        var json = JsonConvert.SerializeObject(playlist);
         Console.WriteLine(Convert.ToBase64String(Compress(Encoding.UTF8.GetBytes(json))));
     }
 

@@ -22,8 +22,7 @@ public static class ApiHelper
                     "<CLIENT_SECRET>");
                 var url = $"{ServiceUrl}/SingleVideo?url={WebUtility.UrlEncode(link)}";
                 dynamic result = JsonConvert.DeserializeObject(webClient.DownloadString(url));
-                string payload = result.payload.ToString();
-                return payload;
+                return result.payload.ToString();
             }
             catch (Exception e)
             {
