@@ -31,7 +31,7 @@ public static class CacheService
         return null;
         
     }
-    public static void SetVideoItem(SingleVideoInfo videoItem)
+    public static void SetVideoItem(SingleVideoInfo singleVideoInfo)
     {
         var connectionString = Path.Combine(Environment.GetEnvironmentVariable("AppData"),"GarnenixVideoDownloader", "cache.db");
         if (Directory.Exists(Path.Combine(Environment.GetEnvironmentVariable("AppData"),"GarnenixVideoDownloader")))
@@ -40,9 +40,9 @@ public static class CacheService
             using (var db = new LiteDatabase(connectionString))
             {
                 var col = db.GetCollection<SingleVideoInfo>("SingleVideoInfo", BsonAutoId.ObjectId);
-                if (!col.Exists(x => x.VideoItem.Url == videoItem.VideoItem.Url))
+                if (!col.Exists(x => x.VideoItem.Url == singleVideoInfo.VideoItem.Url))
                 {
-                    col.Insert(videoItem);
+                    col.Insert(singleVideoInfo);
                     col.EnsureIndex(x => x.VideoItem.Url);
                 }
             }
